@@ -35,7 +35,8 @@ public static class Host
 
     static void Main(string[] args)
     {
-        List<BaseUnityPlugin> plugins = Load(typeof(ValheimCraftingCompatibility.Plugin));
+        Type[] installed = { typeof(ValheimCraftingCompatibility.Plugin), typeof(WorkshopWorker.Plugin), typeof(VikingCraftingQuickDeposit.Plugin) };
+        List<BaseUnityPlugin> plugins = Load(installed.Where(t => !args.Contains(t.GetCustomAttribute<BepInPlugin>().Name)).ToArray());
         foreach (BaseUnityPlugin plugin in plugins) Send(plugin, "LateUpdate");
         foreach (BaseUnityPlugin plugin in plugins) Send(plugin, "OnDestroy");
     }
