@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
+using UnityEngine;
 using ValheimCraftingCompatibility;
 using Xunit;
 
@@ -15,6 +16,8 @@ public sealed class PluginTests : IDisposable
     static readonly Assembly Worker = typeof(WorkshopWorker.Plugin).Assembly;
     readonly TextWriter console = Console.Out;
     readonly StringWriter log = new StringWriter();
+    VikingCraftingQuickDeposit.Plugin viking;
+    RectTransform toolbar, sort, deposit;
 
     public PluginTests()
     {
@@ -29,14 +32,16 @@ public sealed class PluginTests : IDisposable
         Console.SetOut(console);
     }
 
-    static Plugin Start()
+    Plugin Start()
     {
-        return (Plugin)Host.Load(typeof(Plugin), typeof(WorkshopWorker.Plugin), typeof(VikingCraftingQuickDeposit.Plugin)).Last();
+        List<BepInEx.BaseUnityPlugin> plugins = Host.Load(typeof(Plugin), typeof(WorkshopWorker.Plugin), typeof(VikingCraftingQuickDeposit.Plugin));
+        viking = plugins.OfType<VikingCraftingQuickDeposit.Plugin>().Single();
+        return plugins.OfType<Plugin>().Single();
     }
 
-    static void Call(object target, string method, params object[] arguments)
+    static object Call(object target, string method, params object[] arguments)
     {
-        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
+        return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
             .Invoke(target, BindingFlags.DoNotWrapExceptions, null, arguments, null);
     }
 
@@ -46,6 +51,46 @@ public sealed class PluginTests : IDisposable
             .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
             .Select(patch => patch.owner + ":" + patch.PatchMethod.DeclaringType.Name + "." + patch.PatchMethod.Name)
             .OrderBy(hook => hook, StringComparer.Ordinal).ToList();
+    }
+
+    static RectTransform Ui(Transform parent, float x, float y, float width, float height)
+    {
+        RectTransform rect = (RectTransform)new GameObject("ui", typeof(RectTransform)).transform;
+        rect.parent = parent;
+        rect.anchoredPosition = new Vector2(x, y);
+        rect.rect = new UnityEngine.Rect(0, 0, width, height);
+        return rect;
+    }
+
+    Plugin StartWithChestOpen()
+    {
+        Plugin plugin = Start();
+        RectTransform panel = Ui(null, 0, 0, 400, 300);
+        RectTransform controls = Ui(panel, 20, 200, 0, 0);
+        toolbar = Ui(panel, 10, 250, 120, 30);
+        sort = Ui(controls, 30, 60, 60, 20);
+        deposit = Ui(controls, 280, 55, 40, 20);
+        viking.chestControls = controls.gameObject;
+        viking.sortButton = sort;
+        viking.depositButton = deposit;
+        WorkshopWorker.ChestUi.toolbar = toolbar.gameObject;
+        typeof(Plugin).GetField("chestLayout", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(plugin, new ChestButtonLayout(viking, typeof(WorkshopWorker.ChestUi)));
+        return plugin;
+    }
+
+    (float, float) Tick(Plugin plugin, string message = "LateUpdate")
+    {
+        Host.Send(plugin, message);
+        return (toolbar.anchoredPosition.x, toolbar.anchoredPosition.y);
+    }
+
+    string SortChest()
+    {
+        Container chest = new Container();
+        foreach (var (name, stack) in new[] { ("Wood", 5), ("Stone", 2), ("Wood", 3) })
+            chest.GetInventory().GetAllItems().Add(new ItemDrop.ItemData { m_name = name, m_stack = stack });
+        return Call(viking, "SortChest", chest) + ": " + string.Join(", ", chest.GetInventory().GetAllItems().Select(item => item.m_name + " " + item.m_stack));
     }
 
     [Fact]
@@ -104,5 +149,51 @@ public sealed class PluginTests : IDisposable
         Assert.Equal("Expected WorkshopWorker hook is not installed: NearbyCounts.Postfix",
             Assert.Throws<InvalidOperationException>(() => Call(plugin, "Apply", Worker)).Message);
         Assert.Equal(hooks, Hooks());
+    }
+
+    [Fact]
+    public void ChestTransfersFollowTheOption()
+    {
+        Plugin plugin = Start();
+        object[] assemblies = { viking.GetType().Assembly, Worker };
+        plugin.Config.Bind("Chest transfers", "Use native chest transfers", true, "").Value = false;
+        Call(plugin, "ApplyChestTransfers", assemblies);
+        Assert.Equal(true, Call(viking, "get_SharedEnabled"));
+        Assert.Equal("True: Stone 2, Wood 5, Wood 3", SortChest());
+
+        plugin.Config.Bind("Chest transfers", "Use native chest transfers", true, "").Value = true;
+        Call(plugin, "ApplyChestTransfers", assemblies);
+        Assert.Contains("COMPAT CHEST TRANSFERS ACTIVE", log.ToString());
+        Assert.Equal(false, Call(viking, "get_SharedEnabled"));
+        Assert.Equal("True: Stone 2, Wood 8", SortChest());
+    }
+
+    [Fact]
+    public void ToolbarMovesAsideWhileItOverlapsVisibleButtons()
+    {
+        Plugin plugin = StartWithChestOpen();
+        Assert.Equal((10f, 217f), Tick(plugin));
+        deposit.gameObject.SetActive(false);
+        Assert.Equal((272f, 250f), Tick(plugin));
+        sort.anchoredPosition = new Vector2(30, -100);
+        Assert.Equal((10f, 250f), Tick(plugin));
+        sort.anchoredPosition = new Vector2(30, 60);
+        Assert.Equal((272f, 250f), Tick(plugin));
+        Assert.Equal((10f, 250f), Tick(plugin, "OnDestroy"));
+    }
+
+    [Fact]
+    public void LayoutRefusesChangedFieldsAndStopsOnAFailedTick()
+    {
+        Assert.Equal("Chest UI field changed: System.Object.chestControls",
+            Assert.Throws<InvalidOperationException>(() => new ChestButtonLayout(new object(), typeof(WorkshopWorker.ChestUi))).Message);
+
+        Plugin plugin = StartWithChestOpen();
+        deposit.gameObject.SetActive(false);
+        Assert.Equal((272f, 250f), Tick(plugin));
+        viking.craftButton = new GameObject("craft").transform;
+        Assert.Equal((10f, 250f), Tick(plugin));
+        Assert.Contains("COMPAT GUI STOPPED: A chest control is no longer a RectTransform.", log.ToString());
+        Assert.Null(typeof(Plugin).GetField("chestLayout", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin));
     }
 }
